@@ -35,8 +35,8 @@ namespace EXE_P2V
 			m_Disk = AddField("Disk", 2);
 			m_RegisterEmail = AddField("Register e-mail", 3);
 			m_SendTo = AddField("Send report to", 4);
-			AddButton("Start VM", 0, delegate { ChangeState("start"); });
-			AddButton("Stop VM", 1, delegate { ChangeState("stop"); });
+			AddButton("Start VM", 0, delegate { ChangeState("Start VM", "start"); });
+			AddButton("Stop VM", 1, delegate { ChangeState("Stop VM", "stop"); });
 			AddButton("Attach VHD", 2, delegate { ChangeVhd("Attach VHD", true); });
 			AddButton("Replace VHD", 3, delegate { ChangeVhd("Replace VHD", false); });
 			AddButton("Read disk", 4, ReadDisk);
@@ -90,16 +90,16 @@ namespace EXE_P2V
 			}
 			MCS_VerifyHelper.m_UsedTime = tWatch.Elapsed.TotalSeconds.ToString("0.00") + " seconds";
 			string tLine = vAction + " on " + vTarget + ": " + tOutcome + ", " + MCS_VerifyHelper.m_UsedTime;
-			Log(tConsole + "\n" + tLine);
+			Log(tConsole + tLine);
 			MCS_VerifyHelper.AddToEmailBody(tLine);
 		}
 
-		private void ChangeState(string vAction)
+		private void ChangeState(string vAction, string vState)
 		{
-			RunJob(vAction + " VM", m_VmName.Text, delegate
+			RunJob(vAction, m_VmName.Text, delegate
 			{
 				Console.WriteLine("GUID: " + MCS_HypervHelper.GetComputerSystemGUID(m_VmName.Text, new ManagementScope(@"root\virtualization", null)));
-				MCS_HypervHelper.RequestStateChange(m_VmName.Text, vAction);
+				MCS_HypervHelper.RequestStateChange(m_VmName.Text, vState);
 				return "requested";
 			});
 		}
