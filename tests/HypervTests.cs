@@ -45,9 +45,9 @@ namespace EXE_P2V.Tests
 			return QueryFirst("select * from Msvm_VirtualSystemManagementService");
 		}
 
-		private string StateOf(string vVmName)
+		private string DrillVmState()
 		{
-			return (string)QueryFirst("select * from Msvm_ComputerSystem where ElementName = '" + vVmName + "'")["EnabledState"];
+			return (string)QueryFirst("select * from Msvm_ComputerSystem where ElementName = 'DrillVM'")["EnabledState"];
 		}
 
 		[Fact]
@@ -68,9 +68,9 @@ namespace EXE_P2V.Tests
 		public void StartsAndStopsMachine()
 		{
 			MCS_HypervHelper.RequestStateChange("DrillVM", "Start");
-			Assert.Equal("2", StateOf("DrillVM"));
+			Assert.Equal("2", DrillVmState());
 			MCS_HypervHelper.RequestStateChange("DrillVM", "STOP");
-			Assert.Equal("3", StateOf("DrillVM"));
+			Assert.Equal("3", DrillVmState());
 		}
 
 		[Fact]
@@ -89,7 +89,7 @@ namespace EXE_P2V.Tests
 				Console.SetOut(tConsole);
 			}
 			Assert.Contains("failed with error 32775", tOutput.ToString());
-			Assert.Equal("2", StateOf("DrillVM"));
+			Assert.Equal("2", DrillVmState());
 		}
 
 		[Fact]
@@ -97,7 +97,7 @@ namespace EXE_P2V.Tests
 		{
 			Exception tError = Assert.Throws<Exception>(() => MCS_HypervHelper.RequestStateChange("DrillVM", "pause"));
 			Assert.Equal("Wrong action is specified", tError.Message);
-			Assert.Equal("3", StateOf("DrillVM"));
+			Assert.Equal("3", DrillVmState());
 		}
 
 		[Fact]

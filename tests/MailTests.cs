@@ -59,7 +59,7 @@ namespace EXE_P2V.Tests
 			{
 				string tBody = tMail.MessageParts[0].BodyData;
 				Assert.Contains("owner@example.com", tMail.Subject);
-				Assert.Matches("^Dear Customer,[^$]*\nStart VM on DrillVM: requested\nRead disk on disk.img: 5000 bytes\nIf you have", tBody);
+				Assert.Matches("(?s)^Dear Customer,.*\nStart VM on DrillVM: requested\nRead disk on disk.img: 5000 bytes\nIf you have", tBody);
 				Assert.Equal(tBody.IndexOf("Best Regards"), tBody.LastIndexOf("Best Regards"));
 			}
 		}
