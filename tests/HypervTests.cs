@@ -106,10 +106,10 @@ namespace EXE_P2V.Tests
 			ManagementObject tVm = MCS_HypervHelper.GetTargetComputer("Bob's PC", m_Scope);
 			Assert.True(MCS_HypervHelper.AddVhdToIDE0(tVm, Service(), m_Scope, @"C:\VHD\Bob.vhd"));
 
-			ManagementObject tDrive = MCS_HypervHelper.GetResourceAllocationsettingData_DiskDrive0(tVm);
-			ManagementObject tIde = Utility.GetResourceAllocationsettingData(tVm, 5, "Microsoft Emulated IDE Controller", "");
+			ManagementObject tDrive = MCS_HypervHelper.GetResourceAllocationSettingData_DiskDrive0(tVm);
+			ManagementObject tIde = Utility.GetResourceAllocationSettingData(tVm, 5, "Microsoft Emulated IDE Controller", "");
 			Assert.Equal(tIde.Path.Path, tDrive["Parent"]);
-			ManagementObject tVhd = MCS_HypervHelper.GetResourceAllocationsettingData_vhd(tVm, tDrive);
+			ManagementObject tVhd = MCS_HypervHelper.GetResourceAllocationSettingData_vhd(tVm, tDrive);
 			Assert.Equal(new string[] { @"C:\VHD\Bob.vhd" }, tVhd["Connection"]);
 		}
 
@@ -128,7 +128,7 @@ namespace EXE_P2V.Tests
 		public void ReplacesVhdOnDrive0()
 		{
 			ManagementObject tVm = MCS_HypervHelper.GetTargetComputer("DrillVM", m_Scope);
-			Assert.True(MCS_HypervHelper.ModifyVirtualSystemReources_VHD0(tVm, Service(), m_Scope, @"D:\Drill\New.vhd"));
+			Assert.True(MCS_HypervHelper.ModifyVirtualSystemResources_VHD0(tVm, Service(), m_Scope, @"D:\Drill\New.vhd"));
 			ManagementObject tVhd = QueryFirst("select * from Msvm_ResourceAllocationSettingData where InstanceID like '%vhd0'");
 			Assert.Equal(new string[] { @"D:\Drill\New.vhd" }, tVhd["Connection"]);
 		}
@@ -137,7 +137,7 @@ namespace EXE_P2V.Tests
 		public void ReplacingWithoutDrive0Fails()
 		{
 			ManagementObject tVm = MCS_HypervHelper.GetTargetComputer("Bob's PC", m_Scope);
-			Assert.False(MCS_HypervHelper.ModifyVirtualSystemReources_VHD0(tVm, Service(), m_Scope, @"D:\Drill\New.vhd"));
+			Assert.False(MCS_HypervHelper.ModifyVirtualSystemResources_VHD0(tVm, Service(), m_Scope, @"D:\Drill\New.vhd"));
 		}
 
 		[Fact]

@@ -116,7 +116,7 @@ namespace EXE_P2V
 					tService = tObject;
 				if (vAttach)
 					return MCS_HypervHelper.AddVhdToIDE0(tVm, tService, tScope, m_VhdFile.Text);
-				return MCS_HypervHelper.ModifyVirtualSystemReources_VHD0(tVm, tService, tScope, m_VhdFile.Text);
+				return MCS_HypervHelper.ModifyVirtualSystemResources_VHD0(tVm, tService, tScope, m_VhdFile.Text);
 			});
 		}
 

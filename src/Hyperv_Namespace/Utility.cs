@@ -50,7 +50,7 @@ namespace Hyperv_Namespace
 		/// The machine's first resource setting of that type and subtype; OtherResourceType is
 		/// compared only when vOtherResourceType is not empty.
 		/// </summary>
-		public static ManagementObject GetResourceAllocationsettingData(ManagementObject vVm, ushort vResourceType,
+		public static ManagementObject GetResourceAllocationSettingData(ManagementObject vVm, ushort vResourceType,
 			string vResourceSubType, string vOtherResourceType)
 		{
 			foreach (ManagementObject tResource in GetVirtualSystemSettingData(vVm).GetRelated("Msvm_ResourceAllocationSettingData"))
@@ -64,7 +64,7 @@ namespace Hyperv_Namespace
 		/// <summary>
 		/// The host's default resource setting of that type and subtype.
 		/// </summary>
-		public static ManagementObject GetResourceAllocationsettingDataDefault(ManagementScope vScope, ushort vResourceType,
+		public static ManagementObject GetResourceAllocationSettingDataDefault(ManagementScope vScope, ushort vResourceType,
 			string vResourceSubType, string vOtherResourceType)
 		{
 			ManagementObjectSearcher tSearcher = new ManagementObjectSearcher(vScope,
