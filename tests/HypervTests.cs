@@ -107,7 +107,7 @@ namespace EXE_P2V.Tests
 			Assert.True(MCS_HypervHelper.AddVhdToIDE0(tVm, Service(), m_Scope, @"C:\VHD\Bob.vhd"));
 
 			ManagementObject tDrive = MCS_HypervHelper.GetResourceAllocationSettingData_DiskDrive0(tVm);
-			ManagementObject tIde = Utility.GetResourceAllocationSettingData(tVm, 5, "Microsoft Emulated IDE Controller", "");
+			ManagementObject tIde = Utility.GetResourceAllocationSettingData(tVm, (ushort)Utility.StdResourceType.IDEController, "Microsoft Emulated IDE Controller", "");
 			Assert.Equal(tIde.Path.Path, tDrive["Parent"]);
 			ManagementObject tVhd = MCS_HypervHelper.GetResourceAllocationSettingData_vhd(tVm, tDrive);
 			Assert.Equal(new string[] { @"C:\VHD\Bob.vhd" }, tVhd["Connection"]);
